@@ -93,6 +93,21 @@ namespace PrinterStatusService
         public static string[] serial_port_list = new string[8];
         public static int[] baud_rate_list = new int[8];
 
+        /// <summary>
+        /// The spooler's PRINTER_STATUS bits the decoders report.
+        /// </summary>
+        public enum STATUS
+        {
+            OTHER_ERROR = 0x00100000,
+            PAPER = 0x00000008,
+            COVER = 0x00400000,
+            ROLLSENS = 0x00000010,
+            DRAWWAIT = 0x00000800,
+            NEAREND = 0x00000040,
+            NOT_AVAILABLE = 0x00020000,
+            WAIT = 0x00000080
+        }
+
         public static string STATUS_STR_ONLINE;
         public static string STATUS_STR_OFFLINE;
         public static string STATUS_STR_OTHER_ERROR;
