@@ -45,6 +45,7 @@ namespace PrinterStatusService
         {
             bool check_flag = false;
 
+            global.SelectLang = System.Globalization.CultureInfo.CurrentUICulture.Name;
             global.Initialize();
 
             for (int i = 0; i < global.regist_num; i++)
