@@ -681,6 +681,7 @@ namespace PrinterStatusService
 
             // ストリームからバイトを読み取る
             bytes = br.ReadBytes((Int32)nLength);
+            br.Close();
 
             // 読み取るのに必要なメモリを作成
             pUnmanagedBytes = Marshal.AllocCoTaskMem(nLength);
