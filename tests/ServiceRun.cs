@@ -71,12 +71,11 @@ namespace Tests
             Write(@"C:\VelnerixDriver\" + last + @"\remote_setting.ini", "command=" + CommandPort + "\ntimeout=1000\n");
         }
 
-        // The test folder's copy, beside the spooler stand-in (xunit runs the tests from a shadow copy).
-        static readonly string Program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinterStatusService.exe");
-
-        Process Launch(params string[] args)
+        // The programs are run from the test folder, where the spooler stand-in lies beside them
+        // (xunit runs the tests from a shadow copy).
+        Process Launch(string program, string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Program + "\" " + string.Join(" ", args))
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + string.Join(" ", args))
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
@@ -101,18 +100,22 @@ namespace Tests
             get { lock (output) return output.ToString(); }
         }
 
-        /// <summary>Runs the program to its end with these arguments; gives what it printed.</summary>
-        public string Run(params string[] args)
+        /// <summary>Runs the service's program to its end with these arguments; gives what it printed.</summary>
+        public string Run(params string[] args) => RunToEnd("PrinterStatusService.exe", args);
+
+        public string RunMenu(params string[] args) => RunToEnd("PrinterStatusMenu.exe", args);
+
+        string RunToEnd(string program, string[] args)
         {
             lock (output) output.Clear();
-            Launch(args).WaitForExit();
+            Launch(program, args).WaitForExit();
             return Output;
         }
 
         /// <summary>Starts the service and waits until its OnStart has returned.</summary>
         public void Start()
         {
-            process = Launch();
+            process = Launch("PrinterStatusService.exe", new string[0]);
             if (!Wait(() => Output.Contains("started") || process.HasExited, 30))
             {
                 throw new TimeoutException("the service did not start: " + Output);

@@ -86,8 +86,10 @@ namespace PrinterStatusService
                         // Splitting on '\r' as well as ',' leaves a trailing empty field on CRLF
                         // lines. For example, "1,0,1,30\r" gives 5 fields, with the last one
                         // empty. The same line without '\r', as in an LF-only file or a final line
-                        // with no line break, gives only 4 fields and is ignored.
-                        if (pss_str.Length == 5)
+                        // with no line break, gives only 4 fields and is ignored. The menu writes a
+                        // fifth value, the printing status, which the service has no use for:
+                        // "1,0,1,30,2\r" gives 6 fields, of which the first four are read.
+                        if (pss_str.Length == 5 || pss_str.Length == 6)
                         {
                             // A non-numeric field throws here and ends the whole load with 0
                             // printers. Values already parsed on this line are kept.

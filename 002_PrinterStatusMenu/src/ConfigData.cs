@@ -135,6 +135,8 @@ namespace PrinterStatusMenu
             {
                 fs = new FileStream(file, FileMode.Create, FileAccess.Write);
                 sw = new StreamWriter(fs);
+                // The loaders read CR LF lines wherever they run.
+                sw.NewLine = "\r\n";
             }
             catch (Exception)
             {
