@@ -367,7 +367,7 @@ namespace PrinterStatusService
             string[] dirs = Directory.GetDirectories(output_filename, "*", SearchOption.AllDirectories);
             for(int i=0;i<dirs.Length;i++)
             {
-                string[] parent = dirs[i].Split('\\');
+                string[] parent = dirs[i].Split(Path.DirectorySeparatorChar);
                 try
                 {
                     dirnum = int.Parse(parent[parent.Length - 1]);
