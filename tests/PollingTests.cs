@@ -9,15 +9,6 @@ namespace Tests
     {
         static readonly byte[] TypeQuery = { 0x1d, 0x49, 0x67 }, RomQuery = { 0x1d, 0x49, 0x65 }, SwitchQuery = { 0x12, 0x52, 0x08 };
 
-        /// <summary>An SK1 printer that answers ResetLM's type, ROM and memory-switch queries (switch 0x05).</summary>
-        static void Sk1(ServiceRun run, string name, byte[] raw)
-        {
-            run.Write("spool/" + name + "/raw", raw);
-            run.Write("spool/" + name + "/reply/1d4967", "_SD3-21");
-            run.Write("spool/" + name + "/reply/1d4965", "_V1.23\0");
-            run.Write("spool/" + name + "/reply/125208", new byte[] { 0x10, 0x02, 0x05, 0x10, 0x03 });
-        }
-
         [Theory]
         [InlineData("0,0,0,0", "C.UTF-8", "portstatus", "2 3", "2 7", "2 8", "No paper", "Open cover", "Hardware error")]
         [InlineData("0,1,0,0", "ja_JP.UTF-8", "status", "16", "4194304", "5242880", "用紙切れ", "カバーオープン", "ハードウェアエラー+カバーオープン")]
@@ -27,7 +18,7 @@ namespace Tests
             using (var run = new ServiceRun { Language = language })
             {
                 run.Settings(options, "P1,SK1", "P2,AL", "P3,uTP");
-                Sk1(run, "P1", new byte[] { 0x00, 0x00, 0x01, 0x00 });
+                run.Sk1("P1", new byte[] { 0x00, 0x00, 0x01, 0x00 });
                 run.Write("spool/P2/raw", new byte[] { 0x10, 0x02, 0x00, 0x33, 0x30, 0x00, 0x10, 0x03 });
                 run.Write("spool/P3/raw", new byte[] { 0x0e });
                 run.Start();
@@ -41,7 +32,7 @@ namespace Tests
         static string[] Seen(ServiceRun run, string spoolerFile)
         {
             return new[] { "P1", "P2", "P3" }.Select(p => (run.Read("spool/" + p + "/" + spoolerFile) ?? "").Trim())
-                .Concat(new byte[] { 0, 1, 2 }.Select(run.StatusText)).ToArray();
+                .Concat(new byte[] { 0, 1, 2 }.Select(i => run.Text(0x02, i))).ToArray();
         }
 
         [Fact]
@@ -50,7 +41,7 @@ namespace Tests
             using (var run = new ServiceRun())
             {
                 run.Settings("0,1,0,0", "P1,SK1");
-                Sk1(run, "P1", new byte[4]);
+                run.Sk1("P1", new byte[4]);
                 run.Write(@"C:\VelnerixDriver\P1\current_setting.ini", "initialize=2\ninitfile=init.bin\n");
                 run.Write("init.bin", new byte[] { 0x1b, 0x40 });
                 byte[] reset = TypeQuery.Concat(RomQuery).Concat(SwitchQuery)
@@ -61,7 +52,7 @@ namespace Tests
                 Assert.True(ServiceRun.Wait(() => run.Out("P1").Length >= reset.Length));
 
                 run.Write("spool/P1/offline", "");
-                Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/status") == "128\n" && run.StatusText(0) == "Offline"));
+                Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/status") == "128\n" && run.Text(0x02, 0) == "Offline"));
                 File.Delete(run.PathOf("spool/P1/status"));
                 Assert.False(ServiceRun.Wait(() => File.Exists(run.PathOf("spool/P1/status")), 2));
 

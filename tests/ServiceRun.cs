@@ -71,6 +71,15 @@ namespace Tests
             Write(@"C:\VelnerixDriver\" + last + @"\remote_setting.ini", "command=" + CommandPort + "\ntimeout=1000\n");
         }
 
+        /// <summary>An SK1 printer that answers ResetLM's type, ROM and memory-switch queries (switch 0x05).</summary>
+        public void Sk1(string name, byte[] raw)
+        {
+            Write("spool/" + name + "/raw", raw);
+            Write("spool/" + name + "/reply/1d4967", "_SD3-21");
+            Write("spool/" + name + "/reply/1d4965", "_V1.23\0");
+            Write("spool/" + name + "/reply/125208", new byte[] { 0x10, 0x02, 0x05, 0x10, 0x03 });
+        }
+
         // The programs are run from the test folder, where the spooler stand-in lies beside them
         // (xunit runs the tests from a shadow copy).
         Process Launch(string program, string[] args)
@@ -137,10 +146,14 @@ namespace Tests
         /// </summary>
         public byte[] Ask(byte command, byte index, params byte[] more)
         {
+            return Send(new byte[] { (byte)(3 + more.Length), command, index }.Concat(more).ToArray());
+        }
+
+        public byte[] Send(byte[] bytes)
+        {
             using (var client = new TcpClient("127.0.0.1", CommandPort))
             {
-                var request = new byte[] { (byte)(3 + more.Length), command, index }.Concat(more).ToArray();
-                client.GetStream().Write(request, 0, request.Length);
+                client.GetStream().Write(bytes, 0, bytes.Length);
                 return ReadAll(client);
             }
         }
@@ -163,10 +176,10 @@ namespace Tests
             return answer.ToArray();
         }
 
-        /// <summary>The status text of command 0x02: a length byte, then UTF-16 text.</summary>
-        public string StatusText(byte index)
+        /// <summary>The text that commands 0x02, 0x04 and 0x05 answer: a length byte, then UTF-16 text.</summary>
+        public string Text(byte command, byte index)
         {
-            byte[] answer = Ask(0x02, index);
+            byte[] answer = Ask(command, index);
             return answer.Length == 0 ? null : Encoding.Unicode.GetString(answer, 1, answer.Length - 1);
         }
 
