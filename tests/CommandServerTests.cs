@@ -21,8 +21,7 @@ namespace Tests
                 run.Sk1("P1", new byte[4]);
                 run.Start();
 
-                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
-                Assert.Equal("V1.23", run.Text(0x04, 0));
+                Assert.True(ServiceRun.Wait(() => run.Text(0x04, 0) == "V1.23" && run.Text(0x05, 0) == "TRUE"));
 
                 Assert.Equal(Ok, run.Ask(0x08, 0));
                 System.Threading.Thread.Sleep(500);

@@ -49,7 +49,7 @@ namespace Tests
                     .Concat(new byte[] { 0x1d, 0x61, 0x0e, 0x12, 0x23, 0x01 })   // SK1 auto-response commands
                     .Concat(new byte[] { 0x1b, 0x40 }).ToArray();                // the init file
                 run.Start();
-                Assert.True(ServiceRun.Wait(() => run.Out("P1").Length >= reset.Length));
+                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
 
                 run.Write("spool/P1/offline", "");
                 Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/status") == "128\n" && run.Text(0x02, 0) == "Offline"));

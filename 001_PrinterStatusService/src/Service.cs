@@ -507,6 +507,12 @@ namespace PrinterStatusService
                 if (global.process_flg)
                 {
                     // プリンター情報の更新
+                    // Once after the lists were loaded: the port name, the online state and the
+                    // version data of this slot.
+                    if (global.update_flag[proc_no])
+                    {
+                        printer_list_update(proc_no, global.regist_num);
+                    }
                     if (global.printer_list[proc_no] != null)
                     {
                         bool send_err = false;
