@@ -393,6 +393,34 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].PresenterTimeout = data_int;
                 }
+                else if (array2[0].CompareTo("serial_port") == 0)
+                {
+                    global.serial_port_list[proc_no] = array2[1];
+                }
+                else if (array2[0].CompareTo("baud_rate") == 0)
+                {
+                    try
+                    {
+                        data_int = Int32.Parse(array2[1]);
+                    }
+                    catch (Exception)
+                    {
+                        data_int = 0;
+                    }
+                    global.baud_rate_list[proc_no] = data_int;
+                }
+                else if (array2[0].CompareTo("tcp_port") == 0)
+                {
+                    try
+                    {
+                        data_int = Int32.Parse(array2[1]);
+                    }
+                    catch (Exception)
+                    {
+                        data_int = 0;
+                    }
+                    global.tcp_port_list[proc_no] = data_int;
+                }
                 else if (array2[0].CompareTo("mode") == 0)
                 {
                     try

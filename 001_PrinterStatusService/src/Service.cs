@@ -118,6 +118,13 @@ namespace PrinterStatusService
                 global.update_flag[thread_num] = false;
             }
             get_printer_list();
+            // ローカルプリンター：シリアルポートを開き、TCPからの転送を開始する
+            for (int i = 0; i < global.regist_num; i++)
+            {
+                SerialData.serial_port_open(i);
+                com_data[i] = new NetworkData();
+                com_data[i].Start(i);
+            }
             for (int thread_num = 0; thread_num < 8; thread_num++)
             {
                 if (global.printer_list[thread_num] != null &&
@@ -190,6 +197,11 @@ namespace PrinterStatusService
                     stop_background(thread_num);
                 }
                 stop_background_common();
+                for (int i = 0; i < global.regist_num; i++)
+                {
+                    com_data[i].Stop();
+                    SerialData.serial_port_close(i);
+                }
             }
         }
 
