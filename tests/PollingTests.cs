@@ -36,6 +36,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AutoResponseRepeatsOnlyWhileNoJobIsQueued()
+        {
+            byte[] autoResponse = { 0x1d, 0x61, 0x01 };
+            using (var run = new ServiceRun())
+            {
+                run.Settings("0,0,1,0", "P1,uTP");
+                run.Write("spool/P1/raw", new byte[1]);
+                run.Write("spool/P1/jobs/1", "");
+                run.Start();
+                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal(autoResponse, run.Out("P1"));   // ResetLM's only
+
+                File.Delete(run.PathOf("spool/P1/jobs/1"));
+                Assert.True(ServiceRun.Wait(() => run.Out("P1").Length >= 3 * autoResponse.Length));
+                Assert.Equal(autoResponse.Concat(autoResponse).Concat(autoResponse), run.Out("P1").Take(9));
+            }
+        }
+
+        [Fact]
         public void OfflineGetsWaitOnceAndOnlineAgainResetsThePrinter()
         {
             using (var run = new ServiceRun())
