@@ -110,7 +110,9 @@ namespace Tests
                 Assert.True(ServiceRun.Wait(() => (run.Read(log) ?? "").Contains("No paper")));
                 run.Write("spool/P1/raw", new byte[] { 0x00 });
                 Assert.True(ServiceRun.Wait(() => run.Read(log).Contains("Normal")));
-                Assert.Equal(new[] { "No paper", "Normal" }, run.Read(log).Split('\n').Where(l => l != "").Select(l => l.Substring(9)));
+                // A first turn that runs before OnStart raises update_flag takes the start as coming online.
+                Assert.Equal(new[] { "No paper", "Normal" }, run.Read(log).Split('\n').Where(l => l != "").Select(l => l.Substring(9))
+                    .SkipWhile(l => l == "Online"));
 
                 Assert.Equal(new[] { "P1_" + today + ".log" }, Directory.GetFiles(run.PathOf(@"C:\VelnerixDriver\Log")).Select(Path.GetFileName));
                 Assert.Equal(new[] { today, "notes" }, Directory.GetDirectories(run.PathOf(@"C:\VelnerixDriver\P1\journal")).Select(Path.GetFileName).OrderBy(d => d));
