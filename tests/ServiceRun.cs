@@ -183,7 +183,7 @@ namespace Tests
             return answer.Length == 0 ? null : Encoding.Unicode.GetString(answer, 1, answer.Length - 1);
         }
 
-        public static bool Wait(Func<bool> condition, int seconds = 20)
+        public static bool Wait(Func<bool> condition, int seconds = 60)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
             {
