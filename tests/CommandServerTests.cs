@@ -21,7 +21,8 @@ namespace Tests
                 run.Sk1("P1", new byte[4]);
                 run.Start();
 
-                Assert.True(ServiceRun.Wait(() => run.Text(0x04, 0) == "V1.23" && run.Text(0x05, 0) == "TRUE"));
+                Assert.True(run.WaitOnline(0));
+                Assert.Equal("V1.23", run.Text(0x04, 0));
 
                 Assert.Equal(Ok, run.Ask(0x08, 0));
                 System.Threading.Thread.Sleep(500);
@@ -77,7 +78,7 @@ namespace Tests
                 run.Settings("0,0,0,0", "P1,uTP");
                 run.Write("spool/P1/raw", new byte[1]);
                 run.Start();
-                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
+                Assert.True(run.WaitOnline(0));
 
                 Assert.Equal(Ok, Upload(run, "S309000010000102030400\r\nS70500000000FA\r\n"));
                 File.Delete(run.PathOf("spool/P1/out"));

@@ -45,13 +45,13 @@ namespace Tests
                 run.Write("spool/P1/raw", new byte[1]);
                 run.Write("spool/P1/jobs/1", "");
                 run.Start();
-                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
-                System.Threading.Thread.Sleep(1500);
-                Assert.Equal(autoResponse, run.Out("P1"));   // ResetLM's only
+                Assert.True(run.WaitOnline(0));
+                int atStart = run.Out("P1").Length;   // ResetLM's
+                Assert.False(ServiceRun.Wait(() => run.Out("P1").Length > atStart, 2));
 
                 File.Delete(run.PathOf("spool/P1/jobs/1"));
-                Assert.True(ServiceRun.Wait(() => run.Out("P1").Length >= 3 * autoResponse.Length));
-                Assert.Equal(autoResponse.Concat(autoResponse).Concat(autoResponse), run.Out("P1").Take(9));
+                Assert.True(ServiceRun.Wait(() => run.Out("P1").Length >= atStart + 2 * autoResponse.Length));
+                Assert.Equal(autoResponse.Concat(autoResponse), run.Out("P1").Skip(atStart).Take(6));
             }
         }
 
@@ -69,7 +69,7 @@ namespace Tests
                     .Concat(new byte[] { 0x1d, 0x61, 0x0e, 0x12, 0x23, 0x01 })   // SK1 auto-response commands
                     .Concat(new byte[] { 0x1b, 0x40 }).ToArray();                // the init file
                 run.Start();
-                Assert.True(ServiceRun.Wait(() => run.Text(0x05, 0) == "TRUE"));
+                Assert.True(run.WaitOnline(0));
 
                 run.Write("spool/P1/offline", "");
                 Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/status") == "128\n" && run.Text(0x02, 0) == "Offline"));

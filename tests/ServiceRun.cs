@@ -183,6 +183,17 @@ namespace Tests
             return answer.Length == 0 ? null : Encoding.Unicode.GetString(answer, 1, answer.Length - 1);
         }
 
+        /// <summary>
+        /// Waits until the printer reads online and its start is over: when a worker's first turn
+        /// runs before OnStart raises update_flag, the next turn's refresh runs ResetLM once more.
+        /// </summary>
+        public bool WaitOnline(byte index)
+        {
+            bool online = Wait(() => Text(0x05, index) == "TRUE");
+            Thread.Sleep(1500);
+            return online;
+        }
+
         public static bool Wait(Func<bool> condition, int seconds = 60)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
