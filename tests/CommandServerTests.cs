@@ -46,7 +46,7 @@ namespace Tests
                 {
                     Directory.CreateDirectory("/VelnerixDriver");
                     File.WriteAllText(restart, "#!/bin/sh\necho launched > '" + run.PathOf("restarted") + "'\n");
-                    Process("chmod", "+x " + restart);
+                    System.Diagnostics.Process.Start("chmod", "+x " + restart).WaitForExit();
                     run.Settings("0,0,0,0", "P1,uTP");
                     run.Start();
 
@@ -60,8 +60,6 @@ namespace Tests
                 }
             }
         }
-
-        static void Process(string program, string args) => System.Diagnostics.Process.Start(program, args).WaitForExit();
 
         static byte[] Upload(ServiceRun run, string image)
         {

@@ -24,7 +24,6 @@ namespace Tests
 
         public ServiceRun(bool spoolerRunning = true)
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "spool"));
             Write(@"scm/Spooler", "status=" + (spoolerRunning ? "Running" : "Stopped") + "\n");
         }
 
@@ -39,11 +38,7 @@ namespace Tests
 
         public string PathOf(string name) => Path.Combine(Folder, name);
 
-        public void Write(string name, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-            File.WriteAllText(PathOf(name), text);
-        }
+        public void Write(string name, string text) => Write(name, Encoding.UTF8.GetBytes(text));
 
         public void Write(string name, byte[] bytes)
         {
@@ -158,7 +153,7 @@ namespace Tests
             }
         }
 
-        public static byte[] ReadAll(TcpClient client)
+        static byte[] ReadAll(TcpClient client)
         {
             client.ReceiveTimeout = 1500;
             var answer = new MemoryStream();
