@@ -9,7 +9,7 @@
  *   port        its port name
  *   offline     present: the printer is set to work offline
  *   status      the spooler's status word
- *   portstatus  what SetPort last set: severity and status
+ *   portstatus  what SetPort last set: severity and status, whose bit GetPrinter adds to the word
  *   jobs/       one file per queued job
  *   out         every byte sent to the printer, appended in order
  *   raw         the status bytes the printer reports
@@ -216,6 +216,14 @@ BOOL GetPrinterA(PRINTER *p, DWORD level, unsigned char *buf, DWORD size, DWORD 
     char *status = read_text(p->name, "status");
     info->Status = (DWORD)strtoul(status, NULL, 0);
     free(status);
+
+    /* The spooler shows a port's status on the printers of that port as the matching bit. */
+    static const DWORD port_bits[] = { 0, 0x80, 0x8, 0x10, 0x800, 0x40, 0x00040000, 0x00400000, 0x00100000 };
+    unsigned severity, code;
+    char *port_status = read_text(p->name, "portstatus");
+    if (sscanf(port_status, "%u %u", &severity, &code) == 2 && code < sizeof port_bits / sizeof *port_bits)
+        info->Status |= port_bits[code];
+    free(port_status);
     return 1;
 }
 

@@ -66,13 +66,15 @@ namespace Tests
             public void Dispose() => listener.Stop();
         }
 
-        [Fact]
-        public void AStatusChangeIsMailedOnceWhereItsFlagBitIsSet()
+        [Theory]
+        [InlineData("0,0,0,0")]
+        [InlineData("0,1,0,0")]
+        public void AnErrorIsMailedOnceWhileItLastsWhereItsFlagBitIsSetAndClearsWhenItEnds(string options)
         {
             using (var smtp = new SmtpListener())
             using (var run = new ServiceRun())
             {
-                run.Settings("0,1,0,0", "P1,uTP", "P2,uTP");
+                run.Settings(options, "P1,uTP", "P2,uTP");
                 foreach (var (printer, flag) in new[] { ("P1", 1), ("P2", 2) })
                 {
                     run.Write("spool/" + printer + "/raw", new byte[] { 0x01 });
@@ -83,6 +85,9 @@ namespace Tests
 
                 ServiceRun.Wait(() => smtp.Messages.Count > 0);
                 Thread.Sleep(2000);
+                run.Write("spool/P1/raw", new byte[] { 0x00 });
+                Assert.True(ServiceRun.Wait(() => run.Text(0x02, 0) == "Normal"));
+                Assert.Equal("0 0", run.Read("spool/P1/portstatus").Trim());
                 string mail = Assert.Single(smtp.Messages);
                 Assert.Contains("\nSubject: P1\n", mail);
                 Assert.EndsWith("\n\nNo paper\n", mail);
