@@ -219,9 +219,9 @@ BOOL GetPrinterA(PRINTER *p, DWORD level, unsigned char *buf, DWORD size, DWORD 
 
     /* The spooler shows a port's status on the printers of that port as the matching bit. */
     static const DWORD port_bits[] = { 0, 0x80, 0x8, 0x10, 0x800, 0x40, 0x00040000, 0x00400000, 0x00100000 };
-    unsigned severity, code;
+    unsigned code;
     char *port_status = read_text(p->name, "portstatus");
-    if (sscanf(port_status, "%u %u", &severity, &code) == 2 && code < sizeof port_bits / sizeof *port_bits)
+    if (sscanf(port_status, "%*u %u", &code) == 1 && code < sizeof port_bits / sizeof *port_bits)
         info->Status |= port_bits[code];
     free(port_status);
     return 1;
