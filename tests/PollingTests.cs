@@ -24,8 +24,9 @@ namespace Tests
                 run.Start();
 
                 string[] expected = { sk1, al, utp, sk1Text, alText, utpText };
-                ServiceRun.Wait(() => Seen(run, spoolerFile).SequenceEqual(expected));
-                Assert.Equal(expected, Seen(run, spoolerFile));
+                // ResetLM can rewrite a spooler file at start, so the verdict is what the wait saw.
+                string[] seen = null;
+                Assert.True(ServiceRun.Wait(() => (seen = Seen(run, spoolerFile)).SequenceEqual(expected)), string.Join(" | ", seen));
             }
         }
 
