@@ -22,6 +22,7 @@ namespace Tests
                 run.Start();
 
                 Assert.True(run.WaitOnline(0));
+                Assert.Contains(run.CommandPort, LocalPrinterTests.LoopbackListeners());   // this machine's clients only
                 Assert.Equal("V1.23", run.Text(0x04, 0));
 
                 Assert.Equal(Ok, run.Ask(0x08, 0));

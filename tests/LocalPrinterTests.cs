@@ -10,7 +10,7 @@ namespace Tests
     public class LocalPrinterTests
     {
         /// <summary>The ports listened on at 127.0.0.1, from /proc/net/tcp (state 0A).</summary>
-        static int[] LoopbackListeners()
+        internal static int[] LoopbackListeners()
         {
             return File.ReadAllLines("/proc/net/tcp").Skip(1)
                 .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
@@ -33,7 +33,7 @@ namespace Tests
                 run.Start();
 
                 Assert.True(ServiceRun.Wait(() => LoopbackListeners().Contains(port)));
-                Assert.Equal(new[] { port }, LoopbackListeners().Except(before));
+                Assert.Equal(new[] { port }, LoopbackListeners().Except(before).Except(new[] { run.CommandPort }));
                 using (var client = new TcpClient("127.0.0.1", port))
                 {
                     client.GetStream().Write(new byte[] { 0x1b, 0x40 }, 0, 2);

@@ -45,7 +45,7 @@ namespace PrinterStatusService
                 newSocket.ReceiveTimeout = global.RemoteInit.Timeout;
                 newSocket.SendTimeout = global.RemoteInit.Timeout;
 
-                newSocket.Bind(new IPEndPoint(IPAddress.Any, port));
+                newSocket.Bind(new IPEndPoint(IPAddress.Loopback, port));
 
                 // キューの長さを指定
                 newSocket.Listen(MAX_QUEUE_LENG);
