@@ -460,8 +460,8 @@ namespace PrinterStatusService
         }
 
         /// <summary>
-        /// Also runs from the finalizer, so it ignores every exception; aborting the thread is the
-        /// only way the endless loop in worker_cmd ends.
+        /// Also runs from the finalizer, so it ignores every exception. Aborting the thread ends the
+        /// endless loop in worker_cmd; closing its listener and connection ends a wait in them.
         /// </summary>
         public void Stop()
         {
@@ -637,9 +637,11 @@ namespace PrinterStatusService
                
                 /* TCP開始 */
                 listener.Start(0);
+                newSocket = listener.Server;
 
                 /* 接続受付 */
                 TcpClient tcp_client = listener.AcceptTcpClient();
+                client = tcp_client.Client;
 
                 /* 接続確認 */
                 if (tcp_client.Connected)
