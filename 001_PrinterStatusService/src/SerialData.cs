@@ -27,9 +27,9 @@ namespace PrinterStatusService
                     global.serial_port[rec_no].Parity = Parity.None;
                     global.serial_port[rec_no].StopBits = StopBits.One;
                     global.serial_port[rec_no].ReadTimeout = 10;
+                    global.serial_port[rec_no].RtsEnable = true;   // before Handshake, which refuses it once set to RequestToSend
                     global.serial_port[rec_no].Handshake = Handshake.RequestToSend; // character option
                     global.serial_port[rec_no].DtrEnable = true;
-                    global.serial_port[rec_no].RtsEnable = true;
                     global.serial_port[rec_no].Open();
                 }
                 flag = true;
