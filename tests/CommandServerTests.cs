@@ -87,6 +87,10 @@ namespace Tests
 
                 Assert.Equal(Ok, Upload(run, "junk\r\n"));
                 Assert.Equal(Ng, run.Ask(0x00, 0));
+
+                // 10 of the 100 bytes announced: NG once the timeout has passed, and the server goes on.
+                Assert.Equal(Ng, run.Send(new byte[] { 8, 0x03, 0, 0, 0, 0, 0, 100 }.Concat(new byte[10]).ToArray()));
+                Assert.Equal("TRUE", run.Text(0x05, 0));
             }
         }
     }

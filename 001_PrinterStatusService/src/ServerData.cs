@@ -310,10 +310,11 @@ namespace PrinterStatusService
                                                 _filelength = _filelength - _length;
                                             }
                                         }
-                                        while (_filelength > 0);
+                                        while (_filelength > 0 && _size > 0);
                                         fs.Close();
 
-                                        SendResponse(RES_OK);
+                                        // 受信がタイムアウトまでに揃わなければNG
+                                        SendResponse(_filelength > 0 ? RES_NG : RES_OK);
                                     }
                                 }
                                 //バージョン文字列の取得
