@@ -711,10 +711,10 @@ namespace PrinterStatusService
                                                     recv_data[1] = recv_buf[k + 3];
                                                     recv_data[2] = recv_buf[k + 4];
                                                     recv_data[3] = recv_buf[k + 5];
-                                                    if ((recv_buf[0] == 0x10) &&
-                                                        (recv_buf[1] == 0x02) &&
-                                                        (recv_buf[6] == 0x10) &&
-                                                        (recv_buf[7] == 0x03))
+                                                    if ((recv_buf[k + 0] == 0x10) &&
+                                                        (recv_buf[k + 1] == 0x02) &&
+                                                        (recv_buf[k + 6] == 0x10) &&
+                                                        (recv_buf[k + 7] == 0x03))
                                                     {
                                                         // Status is rebuilt from zero for each frame, and
                                                         // its bits combine. A frame can therefore report
