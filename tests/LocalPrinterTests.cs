@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -36,7 +37,12 @@ namespace Tests
                 Assert.Equal(new[] { port }, LoopbackListeners().Except(before).Except(new[] { run.CommandPort }));
                 using (var client = new TcpClient("127.0.0.1", port))
                 {
-                    client.GetStream().Write(new byte[] { 0x1b, 0x40 }, 0, 2);
+                    // A pause inside the print data keeps the connection; the sender's end closes it.
+                    client.GetStream().Write(new byte[] { 0x1b }, 0, 1);
+                    Thread.Sleep(500);
+                    Assert.False(client.Client.Poll(0, SelectMode.SelectRead));
+                    client.GetStream().Write(new byte[] { 0x40 }, 0, 1);
+                    client.Client.Shutdown(SocketShutdown.Send);
                     client.ReceiveTimeout = 5000;
                     Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
                 }

@@ -665,8 +665,8 @@ namespace PrinterStatusService
                             {
                                 // Read blocks until at least one byte arrives and returns 0 when
                                 // the peer closes. Each chunk of up to 1024 bytes goes straight to
-                                // the serial port. The loop stops when nothing more is buffered at
-                                // that moment, and the connection is then closed.
+                                // the serial port. The loop stops when the peer closes, and the
+                                // connection is then closed.
                                 rec_length = netstralm.Read(resByte, 0, resByte.Length);
 
                                 if (rec_length < resByte.Length)
@@ -678,7 +678,7 @@ namespace PrinterStatusService
                                 {
                                     SerialData.serial_port_write(rec_no, resByte, rec_length);
                                 }
-                            } while (netstralm.DataAvailable);
+                            } while (rec_length > 0);
                         }
                         catch 
                         {
