@@ -705,7 +705,8 @@ namespace PrinterStatusService
             IntPtr pBytes;
             Int32 dwCount;
 
-            dwCount = szString.Length;
+            // Bytes of the ANSI copy below; a double-byte character takes two.
+            dwCount = Encoding.Default.GetByteCount(szString);
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
 
             SendBytesToPrinter(szPrinterName, pBytes, dwCount);
