@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -27,6 +28,11 @@ namespace Tests
                 // ResetLM can rewrite a spooler file at start, so the verdict is what the wait saw.
                 string[] seen = null;
                 Assert.True(ServiceRun.Wait(() => (seen = Seen(run, spoolerFile)).SequenceEqual(expected)), string.Join(" | ", seen));
+
+                // A lasting status is pushed once, not on every turn: a mark after it stays.
+                string[] marked = { "spool/P2/" + spoolerFile, "spool/P3/" + spoolerFile };
+                foreach (string file in marked) File.AppendAllText(run.PathOf(file), "kept");
+                Assert.False(ServiceRun.Wait(() => marked.Any(f => !run.Read(f).EndsWith("kept")), 2));
             }
         }
 
@@ -34,6 +40,24 @@ namespace Tests
         {
             return new[] { "P1", "P2", "P3" }.Select(p => (run.Read("spool/" + p + "/" + spoolerFile) ?? "").Trim())
                 .Concat(new byte[] { 0, 1, 2 }.Select(i => run.Text(0x02, i))).ToArray();
+        }
+
+        [Fact]
+        public void WithLongStatusTheDrawingWaitStaysForThreeTurnsAfterItEnds()
+        {
+            using (var run = new ServiceRun())
+            {
+                run.Settings("1,0,0,0", "P1,SK1");
+                run.Sk1("P1", new byte[] { 0x00, 0x00, 0x00, 0x02 });
+                run.Start();
+                Assert.True(run.WaitOnline(0));
+                Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/portstatus") == "2 4\n"));
+
+                run.Write("spool/P1/raw", new byte[] { 0x00, 0x00, 0x04, 0x00 });   // near end
+                Thread.Sleep(500);   // three turns take at least 750 ms
+                Assert.Equal("2 4\n", run.Read("spool/P1/portstatus"));
+                Assert.True(ServiceRun.Wait(() => run.Read("spool/P1/portstatus") == "2 5\n"));
+            }
         }
 
         [Fact]

@@ -832,7 +832,9 @@ namespace PrinterStatusService
                                     rcv_flag = PrinterData.GetStatus_uTP(global.printer_list[proc_no], ref status);
                                 }
 
-                                if (pre_status != status)
+                                // A new reading is pushed at once, unless the long-status deferral
+                                // below holds it.
+                                if (pre_status != status && get_stat_retry_num == 0)
                                 {
                                     change = true;
                                 }
@@ -931,7 +933,7 @@ namespace PrinterStatusService
                                 }
                             }
 
-                            old_status = status;
+                            pre_status = old_status = status;
                             // Marking the printer online here makes the reset block above run only
                             // on a transition.
                             global.online_list[proc_no] = true;
