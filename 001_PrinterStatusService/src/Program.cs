@@ -27,8 +27,8 @@ namespace PrinterStatusService
 
         public static bool TryInstall(string arg)
         {
-            // ToLower uses the current culture.
-            string arg2 = arg.ToLower();
+            // ToLowerInvariant, so that /I stays /i in every culture.
+            string arg2 = arg.ToLowerInvariant();
             string path = System.AppDomain.CurrentDomain.BaseDirectory;
             // The installer is given the path of PrinterStatusService.exe in the base directory,
             // so the executable must keep that name.
