@@ -117,15 +117,15 @@ namespace PrinterStatusService
                     AddrS = InStr.Substring(2, 2); // アドレスからデータへの長さ
 
                     int len = int.Parse(AddrS, System.Globalization.NumberStyles.HexNumber);
-                    // Takes every byte after the count field except the final checksum and decodes
-                    // it as Shift_JIS.
-                    int tmpdata = len - 1;
+                    // Takes every byte after the two address bytes except the final checksum and
+                    // decodes it as Shift_JIS.
+                    int tmpdata = len - 3;
 
                     byte[] conmsg = new byte[tmpdata];
 
                     for (j = 0; j < tmpdata; j++)
                     {
-                        AddrS = InStr.Substring(4 + (j * 2), 2);
+                        AddrS = InStr.Substring(8 + (j * 2), 2);
                         Len = int.Parse(AddrS, System.Globalization.NumberStyles.HexNumber);
                         conmsg[j] = (byte)Len;
                     }
