@@ -364,6 +364,7 @@ namespace PrinterStatusService
             // plain numbers.
             int Date = int.Parse(cDate);
 
+            if (!Directory.Exists(output_filename)) return true;   // no journal yet
             string[] dirs = Directory.GetDirectories(output_filename, "*", SearchOption.AllDirectories);
             for(int i=0;i<dirs.Length;i++)
             {
@@ -424,6 +425,7 @@ namespace PrinterStatusService
             string cDate = set.ToString("yyyyMMdd");
             int Date = int.Parse(cDate);
 
+            if (!Directory.Exists(output_filename)) return true;   // no log yet
             string[] files = Directory.GetFiles(output_filename, "*.log", SearchOption.AllDirectories);
             for(int i=0;i<files.Length;i++)
             {
