@@ -709,12 +709,12 @@ namespace PrinterStatusService
             dwCount = Encoding.Default.GetByteCount(szString);
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
 
-            SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+            bool bSuccess = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
 
             Marshal.FreeCoTaskMem(pBytes);
             pBytes = IntPtr.Zero;
 
-            return true;
+            return bSuccess;
         }
 
         ///************************************************
