@@ -398,6 +398,14 @@ namespace PrinterStatusService
                     catch
                     {
                     }
+                    finally
+                    { // 応答しなかった要求も切断する
+                        if (client != null)
+                        {
+                            client.Close();
+                            client = null;
+                        }
+                    }
                 }
             }
         }
