@@ -300,18 +300,24 @@ namespace PrinterStatusService
                                     else
                                     {
                                         System.IO.FileStream fs = new System.IO.FileStream(global.WORK_FILE_NAME[PrinterIndex], System.IO.FileMode.Create, System.IO.FileAccess.Write);
-                                        do
+                                        try
                                         {
-                                            _size = socket_read_length(client);
-                                            if (_size > 0)
+                                            do
                                             {
-                                                _length = client.Receive(_buff, _buff.Length, SocketFlags.None);
-                                                fs.Write(_buff, 0, _length);
-                                                _filelength = _filelength - _length;
+                                                _size = socket_read_length(client);
+                                                if (_size > 0)
+                                                {
+                                                    _length = client.Receive(_buff, _buff.Length, SocketFlags.None);
+                                                    fs.Write(_buff, 0, _length);
+                                                    _filelength = _filelength - _length;
+                                                }
                                             }
+                                            while (_filelength > 0 && _size > 0);
                                         }
-                                        while (_filelength > 0 && _size > 0);
-                                        fs.Close();
+                                        finally
+                                        {
+                                            fs.Close();
+                                        }
 
                                         // 受信がタイムアウトまでに揃わなければNG
                                         SendResponse(_filelength > 0 ? RES_NG : RES_OK);
