@@ -1126,8 +1126,8 @@ namespace PrinterStatusService
             }
 
             // Only the leading '_' is dropped. For an 8-byte reply, bytes 1 to 7 become the model
-            // string.
-            if (length >= 2)
+            // string. A reply shorter than the loop above takes is no answer.
+            if (length > 6)
             {
                 length -= 1;
                 byte[] rom_byte = new byte[length];
