@@ -477,7 +477,7 @@ namespace PrinterStatusService
                         result += "+";
                     result += global.STATUS_STR_NEAR_END;
                 }
-                else if ((type & (int)global.STATUS.WAIT) != 0)
+                if ((type & (int)global.STATUS.WAIT) != 0)
                 {
                     if (result != "")
                         result += "+";
