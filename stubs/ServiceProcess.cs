@@ -87,7 +87,7 @@ namespace System.ServiceProcess
         }
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         public ServiceController(string name, string machineName)
         {

@@ -291,6 +291,7 @@ namespace PrinterStatusService
             {
                 check_flag = true;
             }
+            sc.Dispose();
             return check_flag;
         }
 
