@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 7: the TCP command server of the started service.</summary>
+    /// <summary>The TCP command server of the started service.</summary>
     public class CommandServerTests
     {
         static readonly byte[] Ok = Encoding.ASCII.GetBytes("OK\0"), Ng = Encoding.ASCII.GetBytes("NG\0");

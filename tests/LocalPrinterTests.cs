@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 8: local printers (spooler port 127.0.0.1) and their print data port.</summary>
+    /// <summary>Local printers (spooler port 127.0.0.1) and their print data port.</summary>
     public class LocalPrinterTests
     {
         /// <summary>The ports listened on at 127.0.0.1, from /proc/net/tcp (state 0A).</summary>

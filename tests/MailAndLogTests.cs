@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 5 and 6: mail on a status change, the status log, and the removal of old logs and journals.</summary>
+    /// <summary>Mail on a status change, the status log, and the removal of old logs and journals.</summary>
     public class MailAndLogTests
     {
         /// <summary>A mail server on 127.0.0.1:25 that takes every message it is sent.</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Job 9: the menu shows and changes the settings that the service reads.</summary>
+    /// <summary>The menu shows and changes the settings that the service reads.</summary>
     public class MenuTests
     {
         const string Settings = @"C:\VelnerixService\PrinterStatusService.ini";

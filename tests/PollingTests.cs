@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 3 and 4: status polling, and going offline and online, on the started service.</summary>
+    /// <summary>Status polling, and going offline and online, on the started service.</summary>
     public class PollingTests
     {
         static readonly byte[] TypeQuery = { 0x1d, 0x49, 0x67 }, RomQuery = { 0x1d, 0x49, 0x65 }, SwitchQuery = { 0x12, 0x52, 0x08 };

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 1 and 2: install and uninstall, start and stop, through the Service Control Manager stand-in.</summary>
+    /// <summary>Install and uninstall, start and stop, through the Service Control Manager stand-in.</summary>
     public class ServiceHostTests
     {
         [Fact]
