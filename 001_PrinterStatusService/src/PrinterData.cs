@@ -217,42 +217,42 @@ namespace PrinterStatusService
             if (global.proc_MultiStatusFlag == false)
             {
                 // This bit reports the printer as printing and skips every error check below.
-                if ((data[(2)] & 0x40) != 0)
+                if ((data[2] & 0x40) != 0)
                 {
                     type = 0x00000400;
                     return true;
                 }
-                if ((data[(2)] & 0x80) != 0)
+                if ((data[2] & 0x80) != 0)
                 {
                     // Blocks this poll for one second when the bit is set, then decodes the same
                     // bytes.
                     Thread.Sleep(1000);
                 }
-                if ((data[(1)] & 0x28) != 0) // ローラーユニットの異常検知
+                if ((data[1] & 0x28) != 0) // ローラーユニットの異常検知
                 {
                     type = 0x00100000;
                 }
-                else if ((data[(3)] & 0x04) != 0)
+                else if ((data[3] & 0x04) != 0)
                 {
                     type = 0x00000008;
                 }
-                else if ((data[(3)] & 0x08) != 0)
+                else if ((data[3] & 0x08) != 0)
                 {
                     type = 0x00000008;
                 }
-                else if ((data[(3)] & 0x01) != 0)
+                else if ((data[3] & 0x01) != 0)
                 {
                     type = 0x00000008;
                 }
-                else if ((data[(0)] & 0x20) != 0)
+                else if ((data[0] & 0x20) != 0)
                 {
                     type = 0x00400000;
                 }
-                else if ((data[(2)] & 0x03) != 0)
+                else if ((data[2] & 0x03) != 0)
                 {
                     type = 0x00000010;
                 }
-                else if ((data[(3)] & 0x02) != 0)
+                else if ((data[3] & 0x02) != 0)
                 {
                     type = 0x00000800;
                     // Set to 3 only when it is still 0, so a value set by an earlier poll is not
@@ -260,11 +260,11 @@ namespace PrinterStatusService
                     if (global.proc_LongStatusFlag && trayful == 0)
                         trayful = 3;
                 }
-                else if ((data[(2)] & 0x0C) != 0)
+                else if ((data[2] & 0x0C) != 0)
                 {
                     type = 0x00000040;
                 }
-                else if (((data[(1)] & 0x40) != 0) && ((data[(0)] & 0x08) != 0))  // リボンくるくる
+                else if (((data[1] & 0x40) != 0) && ((data[0] & 0x08) != 0))  // リボンくるくる
                 {
                     // act=true 印字中(アクティブ),false 印字完了(アイドル)
                     if (act == true)
@@ -281,50 +281,50 @@ namespace PrinterStatusService
             {
                 // Multi mode: errors are ORed together. Only the first two checks assign, and type
                 // is still 0 at that point.
-                if ((data[(2)] & 0x40) != 0)
+                if ((data[2] & 0x40) != 0)
                 {
                     type = 0x00000400;
                     return true;
                 }
-                if ((data[(2)] & 0x80) != 0)
+                if ((data[2] & 0x80) != 0)
                 {
                     Thread.Sleep(1000);
                 }
-                if ((data[(1)] & 0x28) != 0) // ローラーユニットの異常検知
+                if ((data[1] & 0x28) != 0) // ローラーユニットの異常検知
                 {
                     type = 0x00100000;
                 }
-                else if ((data[(3)] & 0x04) != 0)
+                else if ((data[3] & 0x04) != 0)
                 {
                     type = 0x00000008;
                 }
-                else if ((data[(3)] & 0x08) != 0)
+                else if ((data[3] & 0x08) != 0)
                 {
                     type = 0x00000008;
                 }
-                if ((data[(3)] & 0x01) != 0)
+                if ((data[3] & 0x01) != 0)
                 {
                     type |= 0x00000008;
                 }
-                if ((data[(0)] & 0x20) != 0)
+                if ((data[0] & 0x20) != 0)
                 {
                     type |= 0x00400000;
                 }
-                if ((data[(2)] & 0x03) != 0)
+                if ((data[2] & 0x03) != 0)
                 {
                     type |= 0x00000010;
                 }
-                if ((data[(3)] & 0x02) != 0)
+                if ((data[3] & 0x02) != 0)
                 {
                     type |= 0x00000800;
                     if (global.proc_LongStatusFlag && trayful == 0)
                         trayful = 3;
                 }
-                if ((data[(2)] & 0x0C) != 0)
+                if ((data[2] & 0x0C) != 0)
                 {
                     type |= 0x00000040;
                 }
-                if (((data[(1)] & 0x40) != 0) && ((data[(0)] & 0x08) != 0))  // リボンくるくる
+                if (((data[1] & 0x40) != 0) && ((data[0] & 0x08) != 0))  // リボンくるくる
                 {
                     // act=true 印字中(アクティブ),false 印字完了(アイドル)
                     if (act == true)
@@ -371,23 +371,23 @@ namespace PrinterStatusService
             // 0x32 with byte 4 = 0x31 gives 0x10 alone.
             if (global.proc_MultiStatusFlag == false)
             {
-                if (data[(3)] == 0x31)
+                if (data[3] == 0x31)
                 {
                     type = 0x00000040;
                 }
-                else if (data[(3)] == 0x32)
+                else if (data[3] == 0x32)
                 {
                     type = 0x00000010;
                 }
-                else if (data[(3)] == 0x33)
+                else if (data[3] == 0x33)
                 {
                     type = 0x00400000;
                 }
-                else if (data[(3)] > 0x33)
+                else if (data[3] > 0x33)
                 {
                     type = 0x00100000;
                 }
-                else if (data[(4)] == 0x31)
+                else if (data[4] == 0x31)
                 {
                     type = 0x00020000;
                 }
@@ -396,23 +396,23 @@ namespace PrinterStatusService
             {
                 // Byte 3 holds one value, so at most one of these four bits is set. Byte 4 can
                 // still add 0x00020000.
-                if (data[(3)] == 0x31)
+                if (data[3] == 0x31)
                 {
                     type |= 0x00000040;
                 }
-                if (data[(3)] == 0x32)
+                if (data[3] == 0x32)
                 {
                     type |= 0x00000010;
                 }
-                if (data[(3)] == 0x33)
+                if (data[3] == 0x33)
                 {
                     type |= 0x00400000;
                 }
-                if (data[(3)] > 0x33)
+                if (data[3] > 0x33)
                 {
                     type |= 0x00100000;
                 }
-                if (data[(4)] == 0x31)
+                if (data[4] == 0x31)
                 {
                     type |= 0x00020000;
                 }
@@ -444,30 +444,30 @@ namespace PrinterStatusService
 
             if (global.proc_MultiStatusFlag == false)
             {
-                if ((data[(0)] & (0x08 | 0x04)) != 0)
+                if ((data[0] & (0x08 | 0x04)) != 0)
                 {
                     type = 0x00100000;
                 }
-                else if ((data[(0)] & 0x01) != 0)
+                else if ((data[0] & 0x01) != 0)
                 {
                     type = 0x00000010;
                 }
-                else if ((data[(0)] & 0x02) != 0)
+                else if ((data[0] & 0x02) != 0)
                 {
                     type = 0x00400000;
                 }
             }
             else
             {
-                if ((data[(0)] & (0x08 | 0x04)) != 0)
+                if ((data[0] & (0x08 | 0x04)) != 0)
                 {
                     type |= 0x00100000;
                 }
-                if ((data[(0)] & 0x01) != 0)
+                if ((data[0] & 0x01) != 0)
                 {
                     type |= 0x00000010;
                 }
-                if ((data[(0)] & 0x02) != 0)
+                if ((data[0] & 0x02) != 0)
                 {
                     type |= 0x00400000;
                 }
