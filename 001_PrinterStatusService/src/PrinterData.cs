@@ -94,12 +94,12 @@ namespace PrinterStatusService
                 {
                     // If none of the listed bits is set, type stays 0 but severity 2 is still
                     // written.
-                    if ((Status & 0x00100000) != 0) type = 8;
-                    else if ((Status & 0x00000008) != 0) type = 2;
-                    else if ((Status & 0x00400000) != 0) type = 7;
-                    else if ((Status & 0x00000010) != 0) type = 3;
-                    else if ((Status & 0x00000800) != 0) type = 4;
-                    else if ((Status & 0x00000040) != 0) type = 5;
+                    if ((Status & (int)global.STATUS.OTHER_ERROR) != 0) type = 8;
+                    else if ((Status & (int)global.STATUS.PAPER) != 0) type = 2;
+                    else if ((Status & (int)global.STATUS.COVER) != 0) type = 7;
+                    else if ((Status & (int)global.STATUS.ROLLSENS) != 0) type = 3;
+                    else if ((Status & (int)global.STATUS.DRAWWAIT) != 0) type = 4;
+                    else if ((Status & (int)global.STATUS.NEAREND) != 0) type = 5;
                     SetStatus(GetPortName(printerName), 2, (uint)type);
                 }
                 else
@@ -180,7 +180,7 @@ namespace PrinterStatusService
                 }
                 else
                 {
-                    type = 0x00000080;
+                    type = (uint)global.STATUS.WAIT;
                 }
             }
             catch
@@ -230,31 +230,31 @@ namespace PrinterStatusService
                 }
                 if ((data[1] & 0x28) != 0) // ローラーユニットの異常検知
                 {
-                    type = 0x00100000;
+                    type = (uint)global.STATUS.OTHER_ERROR;
                 }
                 else if ((data[3] & 0x04) != 0)
                 {
-                    type = 0x00000008;
+                    type = (uint)global.STATUS.PAPER;
                 }
                 else if ((data[3] & 0x08) != 0)
                 {
-                    type = 0x00000008;
+                    type = (uint)global.STATUS.PAPER;
                 }
                 else if ((data[3] & 0x01) != 0)
                 {
-                    type = 0x00000008;
+                    type = (uint)global.STATUS.PAPER;
                 }
                 else if ((data[0] & 0x20) != 0)
                 {
-                    type = 0x00400000;
+                    type = (uint)global.STATUS.COVER;
                 }
                 else if ((data[2] & 0x03) != 0)
                 {
-                    type = 0x00000010;
+                    type = (uint)global.STATUS.ROLLSENS;
                 }
                 else if ((data[3] & 0x02) != 0)
                 {
-                    type = 0x00000800;
+                    type = (uint)global.STATUS.DRAWWAIT;
                     // Set to 3 only when it is still 0, so a value set by an earlier poll is not
                     // overwritten.
                     if (global.proc_LongStatusFlag && trayful == 0)
@@ -262,18 +262,18 @@ namespace PrinterStatusService
                 }
                 else if ((data[2] & 0x0C) != 0)
                 {
-                    type = 0x00000040;
+                    type = (uint)global.STATUS.NEAREND;
                 }
                 else if (((data[1] & 0x40) != 0) && ((data[0] & 0x08) != 0))  // リボンくるくる
                 {
                     // act=true 印字中(アクティブ),false 印字完了(アイドル)
                     if (act == true)
                     {
-                        type = 0x00100000;
+                        type = (uint)global.STATUS.OTHER_ERROR;
                     }
                     else
                     {
-                        type = 0x00400000;
+                        type = (uint)global.STATUS.COVER;
                     }
                 }
             }
@@ -292,37 +292,37 @@ namespace PrinterStatusService
                 }
                 if ((data[1] & 0x28) != 0) // ローラーユニットの異常検知
                 {
-                    type = 0x00100000;
+                    type = (uint)global.STATUS.OTHER_ERROR;
                 }
                 else if ((data[3] & 0x04) != 0)
                 {
-                    type = 0x00000008;
+                    type = (uint)global.STATUS.PAPER;
                 }
                 else if ((data[3] & 0x08) != 0)
                 {
-                    type = 0x00000008;
+                    type = (uint)global.STATUS.PAPER;
                 }
                 if ((data[3] & 0x01) != 0)
                 {
-                    type |= 0x00000008;
+                    type |= (uint)global.STATUS.PAPER;
                 }
                 if ((data[0] & 0x20) != 0)
                 {
-                    type |= 0x00400000;
+                    type |= (uint)global.STATUS.COVER;
                 }
                 if ((data[2] & 0x03) != 0)
                 {
-                    type |= 0x00000010;
+                    type |= (uint)global.STATUS.ROLLSENS;
                 }
                 if ((data[3] & 0x02) != 0)
                 {
-                    type |= 0x00000800;
+                    type |= (uint)global.STATUS.DRAWWAIT;
                     if (global.proc_LongStatusFlag && trayful == 0)
                         trayful = 3;
                 }
                 if ((data[2] & 0x0C) != 0)
                 {
-                    type |= 0x00000040;
+                    type |= (uint)global.STATUS.NEAREND;
                 }
                 if (((data[1] & 0x40) != 0) && ((data[0] & 0x08) != 0))  // リボンくるくる
                 {
@@ -331,15 +331,15 @@ namespace PrinterStatusService
                     {
                         // While active, the ribbon condition adds user intervention only if no
                         // paper problem, door open, jam or paper out is already set.
-                        if ((type & 0x00000040) == 0 && (type & 0x00400000) == 0 && (type & 0x00000008) == 0 && (type & 0x00000010) == 0)
-                            type |= 0x00100000;
+                        if ((type & (uint)global.STATUS.NEAREND) == 0 && (type & (uint)global.STATUS.COVER) == 0 && (type & (uint)global.STATUS.PAPER) == 0 && (type & (uint)global.STATUS.ROLLSENS) == 0)
+                            type |= (uint)global.STATUS.OTHER_ERROR;
                     }
                     else
                     {
                         // While idle it adds door open unless paper problem, jam or paper out is
                         // set. An existing door-open bit makes the OR a no-op.
-                        if ((type & 0x00000040) == 0 && (type & 0x00000008) == 0 && (type & 0x00000010) == 0)
-                            type |= 0x00400000;
+                        if ((type & (uint)global.STATUS.NEAREND) == 0 && (type & (uint)global.STATUS.PAPER) == 0 && (type & (uint)global.STATUS.ROLLSENS) == 0)
+                            type |= (uint)global.STATUS.COVER;
                     }
                 }
             }
@@ -373,48 +373,48 @@ namespace PrinterStatusService
             {
                 if (data[3] == 0x31)
                 {
-                    type = 0x00000040;
+                    type = (uint)global.STATUS.NEAREND;
                 }
                 else if (data[3] == 0x32)
                 {
-                    type = 0x00000010;
+                    type = (uint)global.STATUS.ROLLSENS;
                 }
                 else if (data[3] == 0x33)
                 {
-                    type = 0x00400000;
+                    type = (uint)global.STATUS.COVER;
                 }
                 else if (data[3] > 0x33)
                 {
-                    type = 0x00100000;
+                    type = (uint)global.STATUS.OTHER_ERROR;
                 }
                 else if (data[4] == 0x31)
                 {
-                    type = 0x00020000;
+                    type = (uint)global.STATUS.NOT_AVAILABLE;
                 }
             }
             else
             {
                 // Byte 3 holds one value, so at most one of these four bits is set. Byte 4 can
-                // still add 0x00020000.
+                // still add NOT_AVAILABLE.
                 if (data[3] == 0x31)
                 {
-                    type |= 0x00000040;
+                    type |= (uint)global.STATUS.NEAREND;
                 }
                 if (data[3] == 0x32)
                 {
-                    type |= 0x00000010;
+                    type |= (uint)global.STATUS.ROLLSENS;
                 }
                 if (data[3] == 0x33)
                 {
-                    type |= 0x00400000;
+                    type |= (uint)global.STATUS.COVER;
                 }
                 if (data[3] > 0x33)
                 {
-                    type |= 0x00100000;
+                    type |= (uint)global.STATUS.OTHER_ERROR;
                 }
                 if (data[4] == 0x31)
                 {
-                    type |= 0x00020000;
+                    type |= (uint)global.STATUS.NOT_AVAILABLE;
                 }
             }
 
@@ -446,30 +446,30 @@ namespace PrinterStatusService
             {
                 if ((data[0] & (0x08 | 0x04)) != 0)
                 {
-                    type = 0x00100000;
+                    type = (uint)global.STATUS.OTHER_ERROR;
                 }
                 else if ((data[0] & 0x01) != 0)
                 {
-                    type = 0x00000010;
+                    type = (uint)global.STATUS.ROLLSENS;
                 }
                 else if ((data[0] & 0x02) != 0)
                 {
-                    type = 0x00400000;
+                    type = (uint)global.STATUS.COVER;
                 }
             }
             else
             {
                 if ((data[0] & (0x08 | 0x04)) != 0)
                 {
-                    type |= 0x00100000;
+                    type |= (uint)global.STATUS.OTHER_ERROR;
                 }
                 if ((data[0] & 0x01) != 0)
                 {
-                    type |= 0x00000010;
+                    type |= (uint)global.STATUS.ROLLSENS;
                 }
                 if ((data[0] & 0x02) != 0)
                 {
-                    type |= 0x00400000;
+                    type |= (uint)global.STATUS.COVER;
                 }
             }
             return true;
