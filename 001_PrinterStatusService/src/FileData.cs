@@ -302,7 +302,7 @@ namespace PrinterStatusService
         /// </summary>
         public static bool LogOut(string printer,string msg)
         {
-            string output_filename = @global.InstallDir + "\\Log";
+            string output_filename = global.InstallDir + "\\Log";
             System.DateTime dt = System.DateTime.Now;
             System.Text.Encoding enc = System.Text.Encoding.GetEncoding("Shift_JIS");
 
@@ -339,7 +339,7 @@ namespace PrinterStatusService
         {
             System.DateTime t = System.DateTime.Now;
             System.DateTime set = t;
-            string output_filename = @global.InstallDir + printer +  "\\journal";
+            string output_filename = global.InstallDir + printer +  "\\journal";
             int dirnum = 0;
 
             if(type == 3)      // 1年より前のデータを消去
@@ -402,7 +402,7 @@ namespace PrinterStatusService
 
             System.DateTime t = System.DateTime.Now;
             System.DateTime set = t;
-            string output_filename = @global.InstallDir + "Log";
+            string output_filename = global.InstallDir + "Log";
             int dirnum = 0;
 
             if(type == 3)      // 1年より前のデータを消去

@@ -20,8 +20,8 @@ namespace PrinterStatusService
             IntPtr hPrinter;
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
             // ステータスを取得するプリンターを開く
             if (!DllWrapper.OpenPrinter(printerName, out hPrinter, ref defaults))
@@ -114,7 +114,7 @@ namespace PrinterStatusService
             {
                 // Zero clears both places: the port gets severity 0 and code 0, and the spooler
                 // status is set to 0.
-                SetStatus(GetPortName(printerName), 0, (uint)(0));
+                SetStatus(GetPortName(printerName), 0, 0);
                 SetMultiStatus(printerName, Status);
             }
             return (flag);
@@ -482,8 +482,8 @@ namespace PrinterStatusService
             IntPtr pStatus = new IntPtr(status);
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
             // ステータスを設定するプリンターを開く
             DllWrapper.OpenPrinter(printer, out hPrinter, ref defaults);
@@ -537,8 +537,8 @@ namespace PrinterStatusService
             int cntReturned;
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
 
             DllWrapper.OpenPrinter(printer, out hPrinter, ref defaults);
@@ -572,8 +572,8 @@ namespace PrinterStatusService
             bool bSuccess = false;
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
 
             di.pDocName = "                  ";
@@ -622,8 +622,8 @@ namespace PrinterStatusService
             bool bSuccess = false;
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
 
             di.pDocName = "                    ";
@@ -680,7 +680,7 @@ namespace PrinterStatusService
             int nLength = Convert.ToInt32(fs.Length);
 
             // ストリームからバイトを読み取る
-            bytes = br.ReadBytes((Int32)nLength);
+            bytes = br.ReadBytes(nLength);
             br.Close();
 
             // 読み取るのに必要なメモリを作成
@@ -690,7 +690,7 @@ namespace PrinterStatusService
             Marshal.Copy(bytes, 0, pUnmanagedBytes, nLength);
 
             // ドキュメントの印刷
-            bSuccess = SendBytesToPrinter(szPrinterName, pUnmanagedBytes, (Int32)nLength);
+            bSuccess = SendBytesToPrinter(szPrinterName, pUnmanagedBytes, nLength);
 
             // メモリを解放する
             Marshal.FreeCoTaskMem(pUnmanagedBytes);
@@ -736,7 +736,7 @@ namespace PrinterStatusService
             fw_type = 0;
 
             // ACG/Windows/プリンター接続
-            if (@global.type_list[rec_no] == TableData.printer_type[0])
+            if (global.type_list[rec_no] == TableData.printer_type[(int)PRINTER_TYPE.SK1])
             {
                 // Port status is cleared and every queued job purged before any query is sent, so
                 // the query commands are not held behind stuck jobs.
@@ -938,16 +938,16 @@ namespace PrinterStatusService
             Marshal.Copy(TableData.AUTORESPONSE_REPEAT, 0, AUTORESPONSE_REPEAT, TableData.AUTORESPONSE_REPEAT.Length);
 
             // ACG/Windows/プリンター接続
-            if (type.Equals(TableData.printer_type[0]))
+            if (type.Equals(TableData.printer_type[(int)PRINTER_TYPE.SK1]))
             {
                 SendBytesToPrinter(printer, GS_a_e, TableData.GS_a_e.Length);
                 SendBytesToPrinter(printer, AUTORESPONSE_REPEAT, TableData.AUTORESPONSE_REPEAT.Length);
             }
-            else if (type.Equals(TableData.printer_type[1]))
+            else if (type.Equals(TableData.printer_type[(int)PRINTER_TYPE.AL]))
             {
                 SendBytesToPrinter(printer, GS_R_1, TableData.GS_R_1.Length);
             }
-            else if (type.Equals(TableData.printer_type[2]))
+            else if (type.Equals(TableData.printer_type[(int)PRINTER_TYPE.uTP]))
             {
                 SendBytesToPrinter(printer, GS_a_1, TableData.GS_a_1.Length);
             }
@@ -975,8 +975,8 @@ namespace PrinterStatusService
             IntPtr hPrinter;
             DllWrapper.PRINTER_DEFAULTS defaults;
 
-            defaults.pDatatype = (IntPtr)0;
-            defaults.pDevMode = (IntPtr)0;
+            defaults.pDatatype = IntPtr.Zero;
+            defaults.pDevMode = IntPtr.Zero;
             defaults.DesiredAccess = 0x000F000C;
             DllWrapper.OpenPrinter(printer, out hPrinter, ref defaults);
             // PRINTER_CONTROL_PURGE deletes every job in the queue, including the one printing.

@@ -229,7 +229,7 @@ namespace PrinterStatusService
                             {
 
                                 // ファームウェアアップデート
-                                if (_resdata[0] == (byte)(0x00))
+                                if (_resdata[0] == 0x00)
                                 {
                                     int PrinterIndex = _resdata[1];
                                     if (PrinterIndex > -1)
@@ -254,7 +254,7 @@ namespace PrinterStatusService
                                     }
                                 }
                                 // プリンタ情報の送信
-                                else if (_resdata[0] == (byte)(0x01))
+                                else if (_resdata[0] == 0x01)
                                 {
                                    // リスト送信
                                    for( int i=0; i<global.regist_num; i++)
@@ -269,7 +269,7 @@ namespace PrinterStatusService
                                    client.Send(_buff, 1, SocketFlags.None);
                                 }
                                 // プリンタ状態の取得処理
-                                else if (_resdata[0] == (byte)(0x02))
+                                else if (_resdata[0] == 0x02)
                                 {
                                     int PrinterIndex = _resdata[1];
                                     if (PrinterIndex > -1)
@@ -287,7 +287,7 @@ namespace PrinterStatusService
                                     }
                                 }
                                 // キャッシュ保存
-                                else if (_resdata[0] == (byte)(0x03))
+                                else if (_resdata[0] == 0x03)
                                 {
                                     int _filelength = 0;
                                     int PrinterIndex = _resdata[1];
@@ -324,7 +324,7 @@ namespace PrinterStatusService
                                     }
                                 }
                                 //バージョン文字列の取得
-                                else if (_resdata[0] == (byte)(0x04))
+                                else if (_resdata[0] == 0x04)
                                 {
                                     int PrinterIndex = _resdata[1];
                                     if (PrinterIndex > -1)
@@ -338,7 +338,7 @@ namespace PrinterStatusService
 
                                 }
                                 //プリンタ接続状況の取得
-                                else if (_resdata[0] == (byte)(0x05))
+                                else if (_resdata[0] == 0x05)
                                 {
                                     int PrinterIndex = _resdata[1];
                                     if (PrinterIndex > -1)
@@ -360,7 +360,7 @@ namespace PrinterStatusService
                                     }
 
                                 }
-                                else if (_resdata[0] == (byte)(0x06))
+                                else if (_resdata[0] == 0x06)
                                 { // アップデート開始通知
 
                                     int PrinterIndex = _resdata[1];
@@ -378,7 +378,7 @@ namespace PrinterStatusService
                                         }
                                     }
                                 }
-                                else if (_resdata[0] == (byte)(0x07))
+                                else if (_resdata[0] == 0x07)
                                 { // 処理中フラグの設定
 
                                     int PrinterIndex = _resdata[1];
@@ -388,7 +388,7 @@ namespace PrinterStatusService
                                         global.process_flg = true;
                                     }
                                 }
-                                else if (_resdata[0] == (byte)(0x08))
+                                else if (_resdata[0] == 0x08)
                                 { // 処理中フラグの解除
 
                                     int PrinterIndex = _resdata[1];
