@@ -119,11 +119,11 @@ namespace PrinterStatusService
                     int len = int.Parse(AddrS, System.Globalization.NumberStyles.HexNumber);
                     // Takes every byte after the two address bytes except the final checksum and
                     // decodes it as Shift_JIS.
-                    int tmpdata = len - 3;
+                    int comment_length = len - 3;
 
-                    byte[] conmsg = new byte[tmpdata];
+                    byte[] conmsg = new byte[comment_length];
 
-                    for (j = 0; j < tmpdata; j++)
+                    for (j = 0; j < comment_length; j++)
                     {
                         AddrS = InStr.Substring(8 + (j * 2), 2);
                         Len = int.Parse(AddrS, System.Globalization.NumberStyles.HexNumber);
@@ -339,7 +339,7 @@ namespace PrinterStatusService
         {
             System.DateTime t = System.DateTime.Now;
             System.DateTime set = t;
-            string output_filename = global.InstallDir + printer +  "\\journal";
+            string journal_dir = global.InstallDir + printer +  "\\journal";
             int dirnum = 0;
 
             if(type == 3)      // 1年より前のデータを消去
@@ -364,8 +364,8 @@ namespace PrinterStatusService
             // plain numbers.
             int Date = int.Parse(cDate);
 
-            if (!Directory.Exists(output_filename)) return true;   // no journal yet
-            string[] dirs = Directory.GetDirectories(output_filename, "*", SearchOption.AllDirectories);
+            if (!Directory.Exists(journal_dir)) return true;   // no journal yet
+            string[] dirs = Directory.GetDirectories(journal_dir, "*", SearchOption.AllDirectories);
             for(int i=0;i<dirs.Length;i++)
             {
                 string[] parent = dirs[i].Split(Path.DirectorySeparatorChar);
@@ -402,7 +402,7 @@ namespace PrinterStatusService
 
             System.DateTime t = System.DateTime.Now;
             System.DateTime set = t;
-            string output_filename = global.InstallDir + "Log";
+            string log_dir = global.InstallDir + "Log";
             int dirnum = 0;
 
             if(type == 3)      // 1年より前のデータを消去
@@ -425,8 +425,8 @@ namespace PrinterStatusService
             string cDate = set.ToString("yyyyMMdd");
             int Date = int.Parse(cDate);
 
-            if (!Directory.Exists(output_filename)) return true;   // no log yet
-            string[] files = Directory.GetFiles(output_filename, "*.log", SearchOption.AllDirectories);
+            if (!Directory.Exists(log_dir)) return true;   // no log yet
+            string[] files = Directory.GetFiles(log_dir, "*.log", SearchOption.AllDirectories);
             for(int i=0;i<files.Length;i++)
             {
                 // The whole path is split on '_' and '.'; only a path giving exactly three pieces

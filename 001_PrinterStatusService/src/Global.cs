@@ -626,13 +626,12 @@ namespace PrinterStatusService
 
         private void worker_cmd()
         {
-            int timeout;
-            // This is the TCP port from tcp_port_list, used as the listening port below.
-            timeout = global.tcp_port_list[rec_no];
+            int tcp_port;
+            tcp_port = global.tcp_port_list[rec_no];
             while (true)
             {
                 /* TCPリスナー生成 */
-                System.Net.IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), timeout);
+                System.Net.IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), tcp_port);
                 System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(ep);
                
                 /* TCP開始 */
@@ -650,9 +649,9 @@ namespace PrinterStatusService
                     // served at a time; the next loop pass creates a new listener.
                     listener.Stop();
 
-                    NetworkStream netstralm = tcp_client.GetStream();
+                    NetworkStream netstream = tcp_client.GetStream();
 
-                    if (netstralm.CanRead)
+                    if (netstream.CanRead)
                     {
                         /* 送られてきたデータにより処理を変える */
                         byte[] resByte = new byte[BUFFER_SIZE];
@@ -667,7 +666,7 @@ namespace PrinterStatusService
                                 // the peer closes. Each chunk of up to 1024 bytes goes straight to
                                 // the serial port. The loop stops when the peer closes, and the
                                 // connection is then closed.
-                                rec_length = netstralm.Read(resByte, 0, resByte.Length);
+                                rec_length = netstream.Read(resByte, 0, resByte.Length);
 
                                 if (rec_length < resByte.Length)
                                 {

@@ -728,7 +728,7 @@ namespace PrinterStatusService
         /// ///**********************************************
         public static bool ResetLM(int rec_no, string printer, string type, out string rom_str, out int rom, out int fw_type)
         {
-            string hex;
+            string rom_digits;
             byte mem;
             bool tRes;
             bool result=false;
@@ -744,9 +744,9 @@ namespace PrinterStatusService
                 CancelPrintJob(printer);
 
                 rom_str = "";
-                String type2;
-                tRes = PrinterTypeLoad(rec_no, printer, out type2);
-                if (tRes == true && type2 != "" && type2 != null)
+                String model;
+                tRes = PrinterTypeLoad(rec_no, printer, out model);
+                if (tRes == true && model != "" && model != null)
                 {
                     tRes = PrinterRomLoad(rec_no, printer, out rom_str);
                     if (tRes == true)
@@ -756,8 +756,8 @@ namespace PrinterStatusService
                             // For a reply shaped like "V1.23": character 1 plus characters 3 and 4
                             // give "123", so rom = 123. Anything not parsing to three digits falls
                             // back to 100.
-                            hex = rom_str.Substring(1, 1) + rom_str.Substring(3, 2);
-                            rom = Int32.Parse(hex);
+                            rom_digits = rom_str.Substring(1, 1) + rom_str.Substring(3, 2);
+                            rom = Int32.Parse(rom_digits);
                             if (rom < 100 || rom > 999) rom = 100;
                         }
                         catch
@@ -775,17 +775,17 @@ namespace PrinterStatusService
                     // If the model cannot be read, "SD3-21" is assumed, which takes the 'D' branch
                     // below.
                     rom = 100;
-                    type2 = "SD3-21";
+                    model = "SD3-21";
                 }
 
                 // Every branch uses the same read-modify-write. The switch byte is saved only when
                 // it was read, so 0x40 is added while all other switch bits keep their current
                 // values.
-                if (type2[1] == 'K')
+                if (model[1] == 'K')
                 {
-                    if (type2[2] == '4')
+                    if (model[2] == '4')
                     {
-                        if (type2[4] == '2')
+                        if (model[4] == '2')
                         {
                             tRes = MemorySwLoad(rec_no, printer, out mem);
                             if (tRes == true)
@@ -795,7 +795,7 @@ namespace PrinterStatusService
                             }
                             result = true;
                         }
-                        else if (type2[4] == '3')
+                        else if (model[4] == '3')
                         {
                             tRes = MemorySwLoad(rec_no, printer, out mem);
                             if (tRes == true)
@@ -819,9 +819,9 @@ namespace PrinterStatusService
                         // HexAnalize and 0 MotAnalize.
                         fw_type = 2;
                     }
-                    else if (type2.Length == 8 && type2[6] == '1')
+                    else if (model.Length == 8 && model[6] == '1')
                     {
-                        if (type2[4] == '2')
+                        if (model[4] == '2')
                         {
                             tRes = MemorySwLoad(rec_no, printer, out mem);
                             if (tRes == true)
@@ -831,7 +831,7 @@ namespace PrinterStatusService
                             }
                             result = true;
                         }
-                        else if (type2[4] == '3')
+                        else if (model[4] == '3')
                         {
                             tRes = MemorySwLoad(rec_no, printer, out mem);
                             if (tRes == true)
@@ -853,7 +853,7 @@ namespace PrinterStatusService
                         }
                         fw_type = 1;
                     }
-                    else if (type2[4] == '2')
+                    else if (model[4] == '2')
                     {
                         // For these models the switch is written only from ROM 200 upward, and
                         // below for 232. The fallback rom of 100 therefore never writes it.
@@ -868,7 +868,7 @@ namespace PrinterStatusService
                             result = true;
                         }
                     }
-                    else if (type2[4] == '3')
+                    else if (model[4] == '3')
                     {
                         if (rom >= 200)
                         {
@@ -895,7 +895,7 @@ namespace PrinterStatusService
                         }
                     }
                 }
-                else if (type2[1] == 'D')
+                else if (model[1] == 'D')
                 {
                     tRes = MemorySwLoad(rec_no, printer, out mem);
                     if (tRes == true)
@@ -1130,13 +1130,13 @@ namespace PrinterStatusService
             if (length > 6)
             {
                 length -= 1;
-                byte[] rom_byte = new byte[length];
+                byte[] type_byte = new byte[length];
                 for (i = 0; i < length; i++)
                 {
-                    rom_byte[i] = str_get[i + 1];
+                    type_byte[i] = str_get[i + 1];
                 }
                 System.Text.Encoding enc = System.Text.Encoding.GetEncoding("Shift_JIS");
-                type = enc.GetString(rom_byte);
+                type = enc.GetString(type_byte);
                 res = true;
             }
             else

@@ -122,13 +122,13 @@ namespace PrinterStatusService
 		
 		private int socket_read_bytes( Socket client , ref byte[] buffer, int length){
 			
-			int _avarable;
+			int _available;
 			int _length;
 			int _size = 0;
 			
 			try{
-				_avarable = client.Available;
-				if( _avarable > 0 )
+				_available = client.Available;
+				if( _available > 0 )
 				{
 					_length = client.Receive(buffer, length, SocketFlags.None);
 					if( _length > 0 )

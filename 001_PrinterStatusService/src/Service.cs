@@ -60,24 +60,24 @@ namespace PrinterStatusService
             }
 
             // レジストリからインストールフォルダを取得する
-            RegistryKey hkcu = Microsoft.Win32.Registry.LocalMachine;
+            RegistryKey reg_key = Microsoft.Win32.Registry.LocalMachine;
             // On a 64-bit OS the key is read from the 32-bit registry view under WOW6432Node.
             if (Environment.Is64BitOperatingSystem)
             {
-                hkcu = hkcu.OpenSubKey(@"software\WOW6432Node\PeldaVel\VelnerixUtilityPrinterDriver");
+                reg_key = reg_key.OpenSubKey(@"software\WOW6432Node\PeldaVel\VelnerixUtilityPrinterDriver");
             }
             else
             {
-                hkcu = hkcu.OpenSubKey(@"software\PeldaVel\VelnerixUtilityPrinterDriver");
+                reg_key = reg_key.OpenSubKey(@"software\PeldaVel\VelnerixUtilityPrinterDriver");
             }
 
             // If the key exists but has no INSTALL_DIR value, GetValue returns null and InstallDir
             // becomes null. InstallDir must end with a backslash, because printer paths are built
             // by plain concatenation.
-            if (hkcu != null)
+            if (reg_key != null)
             {
-                global.InstallDir = (string)hkcu.GetValue("INSTALL_DIR");
-                hkcu.Close();
+                global.InstallDir = (string)reg_key.GetValue("INSTALL_DIR");
+                reg_key.Close();
             }
             else
             {
@@ -502,7 +502,7 @@ namespace PrinterStatusService
 
             int get_stat_retry_num = 0;
             bool change = false;
-            int list_update_cnt = 0;
+            int auto_response_cnt = 0;
             string mail_status_message = "";
             string old_mail_status_message = null;
 
@@ -1022,7 +1022,7 @@ namespace PrinterStatusService
                     {
                         if (global.printer_list[proc_no] != null)
                         {
-                            if (list_update_cnt == 0)
+                            if (auto_response_cnt == 0)
                             {
                                 int jobs = PrinterData.GetPrinterJobs(global.printer_list[proc_no]);
                                 if (jobs == 0)
@@ -1030,11 +1030,11 @@ namespace PrinterStatusService
                                     PrinterData.SendAutoResponse(global.printer_list[proc_no], global.type_list[proc_no]);
                                 }
                             }
-                            list_update_cnt++;
+                            auto_response_cnt++;
                             // Masking with 1 makes the counter alternate 0, 1, 0, so the
                             // auto-response request goes out every second turn, and only while no
                             // jobs are queued.
-                            list_update_cnt = list_update_cnt & (2 - 1);
+                            auto_response_cnt = auto_response_cnt & (2 - 1);
                         }
                     }
 
