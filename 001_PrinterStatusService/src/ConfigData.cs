@@ -63,7 +63,7 @@ namespace PrinterStatusService
             inif = Encoding.GetEncoding("utf-8").GetString(data);
 
             // 改行ごとに分割
-            string[] array1 = inif.Split('\n');
+            string[] lines = inif.Split('\n');
 
             try
             {
@@ -82,7 +82,7 @@ namespace PrinterStatusService
                     if (idx == 0)
                     {
                         // コンマとキャリッジリターンごとに分割
-                        string[] pss_str = array1[idx].Split(new Char[] { ',', '\r' });
+                        string[] pss_str = lines[idx].Split(new Char[] { ',', '\r' });
                         // Splitting on '\r' as well as ',' leaves a trailing empty field on CRLF
                         // lines. For example, "1,0,1,30\r" gives 5 fields, with the last one
                         // empty. The same line without '\r', as in an LF-only file or a final line
@@ -102,7 +102,7 @@ namespace PrinterStatusService
                     else
                     {
                         // コンマとキャリッジリターンごとに分割
-                        string[] printer_str = array1[idx].Split(new Char[] { ',', '\r' });
+                        string[] printer_str = lines[idx].Split(new Char[] { ',', '\r' });
                         // A printer line is "name,type" plus '\r'. For example, "P1,A\r" gives 3
                         // fields. Lines with any other field count are skipped and do not use up a
                         // printer slot.
@@ -167,31 +167,31 @@ namespace PrinterStatusService
             inif = Encoding.GetEncoding("shift_jis").GetString(data);
 
             // 改行ごとに分割
-            string[] array1 = inif.Split('\n');
+            string[] lines = inif.Split('\n');
 
-            foreach (string s in array1)
+            foreach (string s in lines)
             {
                 // イコールごとに分割
-                string[] array2 = s.Split('=');
+                string[] key_value = s.Split('=');
 
                 // Parsing stops at the first line that is not exactly one "key=value". This
                 // includes a blank line or a value that itself contains '='. Keys after that line
                 // are not read.
-                if (array2.Length != 2)
+                if (key_value.Length != 2)
                 {
                     break;
                 }
 
                 // Keys are compared exactly with no trimming. A key with surrounding spaces is
                 // therefore not recognised.
-                if (array2[0].CompareTo("initialize") == 0)
+                if (key_value[0].CompareTo("initialize") == 0)
                 {
                     try
                     {
                         // Numeric values that fail to parse are stored as 0 rather than being
                         // skipped. Int32.Parse accepts the trailing '\r' of a CRLF line as
                         // whitespace.
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -200,11 +200,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Initialize = data_int;
                 }
 
-                if (array2[0].CompareTo("paper") == 0)
+                if (key_value[0].CompareTo("paper") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -215,11 +215,11 @@ namespace PrinterStatusService
 
                 // This else-if chain is separate from the two if statements above. Since the keys
                 // are distinct, each line still sets at most one field.
-                if (array2[0].CompareTo("width") == 0)
+                if (key_value[0].CompareTo("width") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -227,11 +227,11 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].Width = data_int;
                 }
-                else if (array2[0].CompareTo("reverse") == 0)
+                else if (key_value[0].CompareTo("reverse") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -239,11 +239,11 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].Reverse = data_int;
                 }
-                else if (array2[0].CompareTo("density") == 0)
+                else if (key_value[0].CompareTo("density") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -251,11 +251,11 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].Density = data_int;
                 }
-                else if (array2[0].CompareTo("compress") == 0)
+                else if (key_value[0].CompareTo("compress") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -263,11 +263,11 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].Compress = data_int;
                 }
-                else if (array2[0].CompareTo("watermark") == 0)
+                else if (key_value[0].CompareTo("watermark") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -276,11 +276,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].WaterMark = data_int;
                 }
 
-                else if (array2[0].CompareTo("journal") == 0)
+                else if (key_value[0].CompareTo("journal") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -289,11 +289,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Journal = data_int;
                 }
 
-                else if (array2[0].CompareTo("autores") == 0)
+                else if (key_value[0].CompareTo("autores") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -302,11 +302,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Autores = data_int;
                 }
 
-                else if (array2[0].CompareTo("first") == 0)
+                else if (key_value[0].CompareTo("first") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -315,11 +315,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].First = data_int;
                 }
 
-                else if (array2[0].CompareTo("saving") == 0)
+                else if (key_value[0].CompareTo("saving") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -328,11 +328,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Saving = data_int;
                 }
 
-                else if (array2[0].CompareTo("log") == 0)
+                else if (key_value[0].CompareTo("log") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -341,11 +341,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Log = data_int;
                 }
 
-                else if (array2[0].CompareTo("remove") == 0)
+                else if (key_value[0].CompareTo("remove") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -354,11 +354,11 @@ namespace PrinterStatusService
                     global.Init[proc_no].Remove = data_int;
                 }
 
-                else if (array2[0].CompareTo("type") == 0)
+                else if (key_value[0].CompareTo("type") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -368,9 +368,9 @@ namespace PrinterStatusService
                 }
                 
                 
-                else if (array2[0].CompareTo("initfile") == 0)
+                else if (key_value[0].CompareTo("initfile") == 0)
                 {
-                    if (array2.Length != 2)
+                    if (key_value.Length != 2)
                     {
                         global.Init[proc_no].InitFile = "";
                     }
@@ -378,14 +378,14 @@ namespace PrinterStatusService
                     {
                         // String values are stored as-is. In a CRLF file they keep the trailing
                         // '\r'.
-                        global.Init[proc_no].InitFile = array2[1];
+                        global.Init[proc_no].InitFile = key_value[1];
                     }
                 }
-                else if (array2[0].CompareTo("timeout") == 0)
+                else if (key_value[0].CompareTo("timeout") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -393,15 +393,15 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].PresenterTimeout = data_int;
                 }
-                else if (array2[0].CompareTo("serial_port") == 0)
+                else if (key_value[0].CompareTo("serial_port") == 0)
                 {
-                    global.serial_port_list[proc_no] = array2[1];
+                    global.serial_port_list[proc_no] = key_value[1];
                 }
-                else if (array2[0].CompareTo("baud_rate") == 0)
+                else if (key_value[0].CompareTo("baud_rate") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -409,11 +409,11 @@ namespace PrinterStatusService
                     }
                     global.baud_rate_list[proc_no] = data_int;
                 }
-                else if (array2[0].CompareTo("tcp_port") == 0)
+                else if (key_value[0].CompareTo("tcp_port") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -421,11 +421,11 @@ namespace PrinterStatusService
                     }
                     global.tcp_port_list[proc_no] = data_int;
                 }
-                else if (array2[0].CompareTo("mode") == 0)
+                else if (key_value[0].CompareTo("mode") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -433,10 +433,10 @@ namespace PrinterStatusService
                     }
                     global.Init[proc_no].PresenterMode = data_int;
                 }
-                else if (array2[0].CompareTo("docstartmacro") == 0)
+                else if (key_value[0].CompareTo("docstartmacro") == 0)
                 {
                     // コンマごとに分割
-                    doc_start_list = array2[1].Split(',');
+                    doc_start_list = key_value[1].Split(',');
 
                     // The macro is cleared before its length is checked. A rejected line therefore
                     // leaves the macro empty instead of keeping its earlier values.
@@ -476,10 +476,10 @@ namespace PrinterStatusService
                         }
                     }
                 }
-                else if (array2[0].CompareTo("docendmacro") == 0)
+                else if (key_value[0].CompareTo("docendmacro") == 0)
                 {
                     // コンマごとに分割
-                    doc_end_list = array2[1].Split(',');
+                    doc_end_list = key_value[1].Split(',');
 
                     // Same format and limits as docstartmacro: num first, then at most 12 data
                     // values.
@@ -514,10 +514,10 @@ namespace PrinterStatusService
                         }
                     }
                 }
-                else if (array2[0].CompareTo("jobstartmacro") == 0)
+                else if (key_value[0].CompareTo("jobstartmacro") == 0)
                 {
                     // コンマごとに分割
-                    job_start_list = array2[1].Split(',');
+                    job_start_list = key_value[1].Split(',');
 
                     // Same format and limits as docstartmacro: num first, then at most 12 data
                     // values.
@@ -552,10 +552,10 @@ namespace PrinterStatusService
                         }
                     }
                 }
-                else if (array2[0].CompareTo("jobendmacro") == 0)
+                else if (key_value[0].CompareTo("jobendmacro") == 0)
                 {
                     // コンマごとに分割
-                    job_end_list = array2[1].Split(',');
+                    job_end_list = key_value[1].Split(',');
 
                     // Same format and limits as docstartmacro: num first, then at most 12 data
                     // values.
@@ -633,24 +633,24 @@ namespace PrinterStatusService
             string inif = Encoding.GetEncoding("shift_jis").GetString(data);
 
             // 改行ごとに分割
-            string[] array1 = inif.Split('\n');
+            string[] lines = inif.Split('\n');
 
-            foreach (string s in array1)
+            foreach (string s in lines)
             {
                 // イコールごとに分割
-                string[] array2 = s.Split('=');
+                string[] key_value = s.Split('=');
 
-                if (array2.Length != 2)
+                if (key_value.Length != 2)
                 {
                     break;
                 }
 
-                if (array2[0].CompareTo("command") == 0)
+                if (key_value[0].CompareTo("command") == 0)
                 {
                     try
                     {
                         // An unparsable value is stored as 0.
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -661,11 +661,11 @@ namespace PrinterStatusService
 
                 // This is a separate if, not an else-if. Only one of the two keys can match a
                 // given line.
-                if (array2[0].CompareTo("timeout") == 0)
+                if (key_value[0].CompareTo("timeout") == 0)
                 {
                     try
                     {
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -722,30 +722,30 @@ namespace PrinterStatusService
             string inif = Encoding.GetEncoding("shift_jis").GetString(data);
 
             // 改行ごとに分割
-            string[] array1 = inif.Split('\n');
+            string[] lines = inif.Split('\n');
 
-            foreach (string s in array1)
+            foreach (string s in lines)
             {
                 // イコールごとに分割
-                string[] array2 = s.Split('=');
+                string[] key_value = s.Split('=');
 
-                if (array2.Length != 2)
+                if (key_value.Length != 2)
                 {
                     break;
                 }
 
-                if (array2[0].CompareTo("smtp") == 0)
+                if (key_value[0].CompareTo("smtp") == 0)
                 {
                     // SMTPサーバの名前情報
-                    global.MailInit[proc_no].Smtp = array2[1];
+                    global.MailInit[proc_no].Smtp = key_value[1];
                 }
-                if (array2[0].CompareTo("port") == 0)
+                if (key_value[0].CompareTo("port") == 0)
                 {
                     // SMTPサーバのポート番号情報
                     try
                     {
                         // A missing or invalid port is stored as 0.
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {
@@ -753,33 +753,33 @@ namespace PrinterStatusService
                     }
                     global.MailInit[proc_no].Port = data_int;
                 }
-                if (array2[0].CompareTo("from") == 0)
+                if (key_value[0].CompareTo("from") == 0)
                 {
                     // Fromアドレス情報
-                    global.MailInit[proc_no].From = array2[1];
+                    global.MailInit[proc_no].From = key_value[1];
                 }
-                if (array2[0].CompareTo("to") == 0)
+                if (key_value[0].CompareTo("to") == 0)
                 {
                     // Toアドレス情報
-                    global.MailInit[proc_no].To = array2[1];
+                    global.MailInit[proc_no].To = key_value[1];
                 }
-                if (array2[0].CompareTo("id") == 0)
+                if (key_value[0].CompareTo("id") == 0)
                 {
                     // ユーザーID情報
-                    global.MailInit[proc_no].Id = array2[1];
+                    global.MailInit[proc_no].Id = key_value[1];
                 }
-                if (array2[0].CompareTo("pass") == 0)
+                if (key_value[0].CompareTo("pass") == 0)
                 {
                     // ユーザーパスワード情報
-                    global.MailInit[proc_no].Pass = array2[1];
+                    global.MailInit[proc_no].Pass = key_value[1];
                 }
-                if (array2[0].CompareTo("flag") == 0)
+                if (key_value[0].CompareTo("flag") == 0)
                 {
                     // flag情報
                     try
                     {
                         // An unparsable flag is stored as 0.
-                        data_int = Int32.Parse(array2[1]);
+                        data_int = Int32.Parse(key_value[1]);
                     }
                     catch (Exception)
                     {

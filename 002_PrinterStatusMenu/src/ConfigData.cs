@@ -27,7 +27,7 @@ namespace PrinterStatusMenu
             int i;
             // Counts accepted printers. It indexes printer and lm_type, which must each hold at
             // least REGIST_MAX slots.
-            int ii = 0;
+            int printer_count = 0;
 
             //1%取得バージョン対応のために拡張
 
@@ -41,7 +41,7 @@ namespace PrinterStatusMenu
             {
                 // A missing or unreadable file reports zero printers and leaves every ref argument
                 // unchanged.
-                return ii;
+                return printer_count;
             }
             try{
                 //read file
@@ -49,13 +49,13 @@ namespace PrinterStatusMenu
                 if(siz != read_siz)
                 {
                     // A short read is treated as failure. The stream is left open on this path.
-                    return ii;
+                    return printer_count;
                 }
                 fs.Dispose();
             }
             catch
             {
-                return ii;
+                return printer_count;
             }
             try
             {
@@ -79,40 +79,40 @@ namespace PrinterStatusMenu
                         // Splitting on '\r' as well adds one empty trailing field on CRLF lines.
                         // So "1,0,1,30,2\r" gives 6 parts, while the older four-value line gives
                         // 5.
-                        string[] lane = lines[i].Split(',', '\r');
-                        if (lane.Length == 5)
+                        string[] fields = lines[i].Split(',', '\r');
+                        if (fields.Length == 5)
                         {
-                            long_status = int.Parse(lane[0]);
-                            multi_status = int.Parse(lane[1]);
-                            autoresponse = int.Parse(lane[2]);
-                            spooler_check_time = int.Parse(lane[3]);
+                            long_status = int.Parse(fields[0]);
+                            multi_status = int.Parse(fields[1]);
+                            autoresponse = int.Parse(fields[2]);
+                            spooler_check_time = int.Parse(fields[3]);
                         }
-                        else if (lane.Length == 6)
+                        else if (fields.Length == 6)
                         {
-                            long_status = int.Parse(lane[0]);
-                            multi_status = int.Parse(lane[1]);
-                            autoresponse = int.Parse(lane[2]);
-                            spooler_check_time = int.Parse(lane[3]);
-                            printing_status = int.Parse(lane[4]);
+                            long_status = int.Parse(fields[0]);
+                            multi_status = int.Parse(fields[1]);
+                            autoresponse = int.Parse(fields[2]);
+                            spooler_check_time = int.Parse(fields[3]);
+                            printing_status = int.Parse(fields[4]);
                         }
                     }
                     else
                     {
-                        string[] lane = lines[i].Split(',', '\r');
+                        string[] fields = lines[i].Split(',', '\r');
                         // "name,type\r" splits into 3 parts. An empty name or a line without '\r'
                         // is skipped.
-                        if (lane.Length == 3 && lane[0]!="")
+                        if (fields.Length == 3 && fields[0]!="")
                         {
-                            printer[ii] = lane[0];
-                            lm_type[ii] = lane[1];
-                            ii++;
+                            printer[printer_count] = fields[0];
+                            lm_type[printer_count] = fields[1];
+                            printer_count++;
                         }
                     }
                 }
-                return ii;
+                return printer_count;
             }
             catch {
-                return ii;
+                return printer_count;
             }
         }
 
