@@ -89,9 +89,8 @@ namespace PrinterStatusService
                 }
                 flag = true;
             }
-            catch (Exception ex)
+            catch
             {
-                string a = ex.Message;
                 flag = false;
             }
             return flag;
@@ -117,9 +116,8 @@ namespace PrinterStatusService
                 }
                 flag = true;
             }
-            catch (Exception ex)
+            catch
             {
-                string a = ex.Message;
                 flag = false;
             }
             return flag;
