@@ -28,13 +28,13 @@ namespace PrinterStatusService
         public static bool TryInstall(string arg)
         {
             // ToLowerInvariant, so that /I stays /i in every culture.
-            string arg2 = arg.ToLowerInvariant();
+            string arg_lower = arg.ToLowerInvariant();
             string path = System.AppDomain.CurrentDomain.BaseDirectory;
             // The installer is given the path of PrinterStatusService.exe in the base directory,
             // so the executable must keep that name.
             path = System.IO.Path.Combine(path, "PrinterStatusService.exe");
 
-            if (arg2 == "/i")
+            if (arg_lower == "/i")
             {
                 if (IsServiceExists("PrinterStatusService"))
                 {
@@ -47,7 +47,7 @@ namespace PrinterStatusService
                 }
                 return true;
             }
-            else if (arg2 == "/u")
+            else if (arg_lower == "/u")
             {
                 if (IsServiceExists("PrinterStatusService") == false)
                 {
