@@ -189,7 +189,6 @@ namespace PrinterStatusService
 		
 		
 		private void worker_cmd( ){
-            DateTime _nowTime = DateTime.Now;
 
 
             while (true)
